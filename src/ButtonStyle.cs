@@ -1,0 +1,9 @@
+namespace Cylavel
+{
+    internal enum ButtonStyle
+    {
+        Primary,
+        Secondary,
+        Destructive,
+    }
+}

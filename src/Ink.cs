@@ -1,0 +1,12 @@
+namespace Cylavel
+{
+    internal enum Ink
+    {
+        Text,
+        Muted,
+        Success,
+        Warning,
+        Error,
+        Primary,
+    }
+}

@@ -1,0 +1,13 @@
+namespace Cylavel
+{
+    internal enum LogKind
+    {
+        Plain,
+        Trace,
+        Debug,
+        Info,
+        Warn,
+        Error,
+        Day,
+    }
+}

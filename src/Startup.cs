@@ -1,0 +1,11 @@
+namespace Cylavel
+{
+    internal enum Startup
+    {
+        Normal,
+        SignIn,
+        Link,
+        Update,
+        AfterUpdate,
+    }
+}

@@ -1,0 +1,10 @@
+namespace Cylavel
+{
+    // The software updater's progress.
+    internal enum UpdateStage
+    {
+        None,
+        Downloading,
+        Installing,
+    }
+}
