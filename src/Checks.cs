@@ -441,7 +441,7 @@ namespace Cylavel
             };
             var formatted = rows.Select(r => r.Text).ToArray();
             Expect(formatted.SequenceEqual(expected), "Log rows are not formatted as expected:\r\n" + string.Join("\r\n", formatted));
-            Expect(rows[0].Kind == LogKind.None && rows[1].Kind == LogKind.Day && rows[5].Kind == LogKind.Error && rows[6].Kind == LogKind.Error && rows[8].Kind == LogKind.Warn && rows[10].Kind == LogKind.Debug,
+            Expect(rows[0].Kind == LogKind.Plain && rows[1].Kind == LogKind.Day && rows[5].Kind == LogKind.Error && rows[6].Kind == LogKind.Error && rows[8].Kind == LogKind.Warn && rows[10].Kind == LogKind.Debug,
                 "Log levels were not kept (errors must stay red with their further lines)");
             Expect(!System.Text.RegularExpressions.Regex.IsMatch(HostLog.PlainText(rows), @"(?<!\r)\n"), "Copied log text needs CRLF line endings");
 

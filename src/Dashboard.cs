@@ -234,7 +234,7 @@ namespace Cylavel {
             }
             bool reachWarning = false;
             string reach = c.State == 11 && rt.reachability != null ? rt.reachability.Line(out reachWarning) : null;
-            if (reach != null) { c.Reach = reach; c.ReachWarning = reachWarning; c.ReachInk = reachWarning ? Ink.Warning : Ink.Muted; }
+            if (reach != null) { c.Reach = reach; c.ReachWarning = reachWarning; c.ReachInk = reachWarning ? Ink.Warning : Ink.Success; }
             switch (c.State) {
                 case 11: c.Short = "Online"; break;
                 case 12: c.Short = "Starting…"; break;

@@ -17,7 +17,6 @@ using System.Threading.Tasks;
 using Windows.Graphics.Capture;
 using Windows.Security.Authorization.AppCapabilityAccess;
 using Windows.Storage;
-using Windows.System;
 
 namespace Cylavel {
     // Packaging facts from inside the process, and the packaged equivalents of startup

@@ -100,9 +100,9 @@ namespace Cylavel
                 string forwardError = (link == null || update) ? null : ForwardLink(link);
                 return RunDashboard(
                     update ? Startup.Update
-                        : link != null ? Startup.SignIn
+                        : link != null ? Startup.Link
                         : args.Contains("--after-update") ? Startup.AfterUpdate
-                        : args.Contains("--background") ? Startup.Background : Startup.Open,
+                        : args.Contains("--background") ? Startup.SignIn : Startup.Normal,
                     forwardError);
             }
             catch (Exception error)
@@ -121,13 +121,20 @@ namespace Cylavel
                 // Dying silently is indistinguishable from a double-click that did nothing.
                 try
                 {
-                    ThemedDialog.Tell("Cylavel could not start", error.Message);
+                    TellStartFailure(error.Message);
                 }
                 catch (Exception)
                 {
                 }
                 return 1;
             }
+        }
+
+        // Outside Main, so that a runtime without the window classes (Mono) still runs the command-line jobs.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void TellStartFailure(string message)
+        {
+            ThemedDialog.Tell("Cylavel could not start", message);
         }
 
         // A single argument in the host's link scheme, with surrounding quotes removed.
