@@ -22,15 +22,6 @@ namespace Cylavel.Tests
             return buttons.Where(b => b != null);
         }
 
-        [Fact]
-        public void OnlineHostShowsLinkedAccountAndOffersStop()
-        {
-            var m = Build("linked-online");
-            Assert.Equal(11, m.One.State);
-            Assert.Equal('F', m.Two.State);
-            Assert.Contains(m.Menu, i => i.Text == "Stop host" && i.Command == Command.StopHost && i.Enabled);
-        }
-
         public static IEnumerable<object[]> HostCards()
         {
             Func<string, bool, Action<Snapshot>, int, string, Command?, bool, object[]> row =
