@@ -143,7 +143,7 @@ namespace Cylavel
             var rtf = new StringBuilder(rows.Count * 160 + TailLines);
             rtf.Append(@"{\rtf1\ansi\deff0\uc1{\fonttbl{\f0\fmodern\fprq1\fcharset0 ").Append(font).Append(@";}}");
             rtf.Append(@"{\colortbl ;");
-            foreach (var c in new[] { palette.Text, palette.MutedText, palette.Error, palette.Warning, palette.Primary, palette.Success })
+            foreach (var c in ColorTable(palette))
                 rtf.Append(@"\red").Append(c.R).Append(@"\green").Append(c.G).Append(@"\blue").Append(c.B).Append(';');
             rtf.Append('}');
             rtf.Append(@"\viewkind4\f0\fs").Append((int)Math.Round(points * 2)).Append(' ');
@@ -176,12 +176,18 @@ namespace Cylavel
             return rtf.Append('}').ToString();
         }
 
-        private static int LevelColor(LogKind kind)
+        // The RTF colour table; \cfN is entry N - 1.
+        internal static System.Drawing.Color[] ColorTable(Palette palette)
+        {
+            return new[] { palette.Text, palette.MutedText, palette.Error, palette.Warning, palette.Primary, palette.Success };
+        }
+
+        internal static int LevelColor(LogKind kind)
         {
             switch (kind) { case LogKind.Error: return 3; case LogKind.Warn: return 4; case LogKind.Info: return 6; default: return 2; }
         }
 
-        private static int TextColor(LogKind kind)
+        internal static int TextColor(LogKind kind)
         {
             switch (kind) { case LogKind.Error: return 3; case LogKind.Warn: return 4; case LogKind.Debug: case LogKind.Trace: return 2; default: return 1; }
         }

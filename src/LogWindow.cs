@@ -158,6 +158,7 @@ namespace Cylavel {
             Rectangle box = view.Bounds;
             using (var fill = new SolidBrush(view.BackColor)) g.FillRectangle(fill, box);
             float cell = Cell();
+            Color[] table = HostLog.ColorTable(Colors);
             int line = S(16), columns = Math.Max(HostLog.MessageColumn + 10, (int)(box.Width / cell));
             int first = view.Text.Substring(0, Math.Min(view.TextLength, view.GetCharIndexFromPosition(new Point(1, 1)))).Count(c => c == '\n');
             using (var bold = new Font(Fonts.Mono, FontStyle.Bold)) {
@@ -175,12 +176,10 @@ namespace Cylavel {
                             y += line + S(3);
                             continue;
                         }
-                        Color text = row.Kind == LogKind.Error ? Colors.Error : row.Kind == LogKind.Warn ? Colors.Warning
-                            : row.Kind == LogKind.Debug || row.Kind == LogKind.Trace ? Colors.MutedText : Colors.Text;
+                        Color text = table[HostLog.TextColor(row.Kind) - 1];
                         if (row.Time != null) {
-                            Color level = row.Kind == LogKind.Info ? Colors.Success : row.Kind == LogKind.Error || row.Kind == LogKind.Warn ? text : Colors.MutedText;
                             Put(row.Time, 0, Colors.MutedText, Fonts.Mono);
-                            Put(row.Level, 10, level, row.Kind == LogKind.Error || row.Kind == LogKind.Warn ? bold : Fonts.Mono);
+                            Put(row.Level, 10, table[HostLog.LevelColor(row.Kind) - 1], row.Kind == LogKind.Error || row.Kind == LogKind.Warn ? bold : Fonts.Mono);
                         }
                         int start = row.Time != null || row.Continuation ? HostLog.MessageColumn : 0;
                         string message = row.Message;
