@@ -1,6 +1,10 @@
 using System; using System.Windows.Forms; using System.Diagnostics; using System.Collections.Generic;using System.Threading.Tasks;
 namespace Cylavel{
 static class Firewall{const string RuleName="Cylavel host UDP";
+#if MONO
+// Mono has no COM: a ProgID names the class of the firewall stand-in (stubs/firewall) that carries it.
+static class Type{internal static System.Type GetTypeFromProgID(string progID){return Array.Find(typeof(HNetCfg.FwPolicy2).Assembly.GetTypes(),t=>{var id=(System.Runtime.InteropServices.ProgIdAttribute)Attribute.GetCustomAttribute(t,typeof(System.Runtime.InteropServices.ProgIdAttribute));return id!=null&&id.Value==progID;});}}
+#endif
 static object Policy(){return Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));}
 internal static bool CanReplaceBlock(int direction, int action, int protocol, string application){return direction==1&&action==0&&protocol==17&&String.Equals(application,Host.Binary,StringComparison.OrdinalIgnoreCase);}
 internal static bool Ready(){try{dynamic policy=Policy();int profiles=0;int current=(int)policy.CurrentProfileTypes;foreach(dynamic rule in policy.Rules){if(rule.Enabled&&rule.Direction==1&&rule.Action==0&&(rule.Protocol==17||rule.Protocol==256)&&((int)rule.Profiles&current)!=0&&String.Equals((string)rule.ApplicationName,Host.Binary,StringComparison.OrdinalIgnoreCase))return false;if(rule.Enabled&&rule.Direction==1&&rule.Action==1&&(rule.Protocol==17||rule.Protocol==256)&&String.Equals((string)rule.ApplicationName,Host.Binary,StringComparison.OrdinalIgnoreCase))profiles|=(int)rule.Profiles;}return (profiles&current)==current;}catch{return false;}}

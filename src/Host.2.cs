@@ -78,10 +78,18 @@ namespace Cylavel
                         catch (WaitHandleCannotBeOpenedException)
                         {
                         }
+#if MONO
+                        if (!Exited(process, 5000))
+#else
                         if (!process.WaitForExit(5000))
+#endif
                         {
                             try { process.Kill(); } catch (InvalidOperationException) { }
+#if MONO
+                            if (!Exited(process, 5000))
+#else
                             if (!process.WaitForExit(5000))
+#endif
                             {
                                 throw new Exception("The host is still stopping. Please try again.");
                             }
@@ -91,6 +99,24 @@ namespace Cylavel
             }
         }
 
+#if MONO
+        // Mono's WaitForExit(ms) returns false at once for a process that this one did not start;
+        // HasExited still turns true when it ends.
+        private static bool Exited(Process process, int milliseconds)
+        {
+            Stopwatch waited = Stopwatch.StartNew();
+            while (!process.HasExited)
+            {
+                if (waited.ElapsedMilliseconds >= milliseconds)
+                {
+                    return false;
+                }
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+
+#endif
         internal static async Task<HostResult> Exec(string arguments, string input = null, int timeout = 25000)
         {
             if (!File.Exists(Binary))

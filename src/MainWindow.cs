@@ -563,7 +563,11 @@ namespace Cylavel
             Rectangle area = Screen.FromControl(this).WorkingArea;
             int chrome = Height - ClientSize.Height, available = Math.Max(S(200), area.Height - S(40) - chrome);
             bool overflows = content > available;
+#if MONO
+            Size target = new Size(S(600) + (overflows ? SystemInformation.VerticalScrollBarWidth : 0), Math.Min(content, available));
+#else
             Size target = new Size(S(600) + (overflows ? SystemInformation.GetVerticalScrollBarWidthForDpi(DeviceDpi) : 0), Math.Min(content, available));
+#endif
             if (ClientSize != target) ClientSize = target;
         }
 
@@ -1238,7 +1242,12 @@ namespace Cylavel
         private static bool OpenBrowser(string url)
         {
             if (!IsWebUrl(url)) return false;
+#if MONO
+            // Mono's shell execute cannot open a URL; xdg-open opens the desktop's browser, or $BROWSER where it is set.
+            try { using (Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false })) { } return true; }
+#else
             try { using (Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })) { } return true; }
+#endif
             catch (Exception) { return false; }
         }
 

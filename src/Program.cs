@@ -22,7 +22,11 @@ namespace Cylavel
         // global namespace.
         private static string InstanceName()
         {
+#if MONO
+            string user = Environment.UserName; // Mono does not implement WindowsIdentity.User
+#else
             string user = WindowsIdentity.GetCurrent().User.Value; // the SID of the current user
+#endif
             return @"Local\Cylavel.Dashboard." + user + "." + PackagedApp.Family;
         }
 

@@ -35,6 +35,10 @@ namespace Cylavel {
             Rescale(DeviceDpi / 96f);
         }
 
+#if MONO
+        // Mono's windows are at 96 DPI, and it has no per-monitor DPI.
+        internal new int DeviceDpi { get { return 96; } }
+#else
         protected override void OnDpiChanged(DpiChangedEventArgs e) {
             base.OnDpiChanged(e);
             // Adopt the new scale now ...
@@ -42,6 +46,7 @@ namespace Cylavel {
             // ... and lay out once more after the move has settled.
             BeginInvoke(new Action(delegate { if (!IsDisposed) Rescale(DeviceDpi / 96f, force: true); }));
         }
+#endif
 
         private void Rescale(float scale, bool force = false) {
             Typeface fitted = Typeface.For(scale);

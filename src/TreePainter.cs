@@ -102,6 +102,18 @@ namespace Cylavel
             }
         }
 
+#if MONO
+        // No gdi32 under Mono: a managed 32-bit bitmap of the same size, painted directly.
+        internal static Bitmap Capture(System.Drawing.Size size, Action<Graphics> paint)
+        {
+            Bitmap bitmap = new Bitmap(size.Width, size.Height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+            using (Graphics g = Graphics.FromImage(bitmap))
+            {
+                paint(g);
+            }
+            return bitmap;
+        }
+#else
         internal static Bitmap Capture(System.Drawing.Size size, Action<Graphics> paint)
         {
             BitmapHeader header = new BitmapHeader
@@ -147,6 +159,7 @@ namespace Cylavel
                 DeleteDC(dc);
             }
         }
+#endif
 
         // Offset of `control` within `root`, summed along the parent chain.
         internal static Point Origin(Control control, Control root)
