@@ -57,6 +57,41 @@ namespace Cylavel.Tests
             Assert.Contains("link cylavel://connect?grant=x", File.ReadAllText(log));
         }
 
+        // The start as users run it, under Mono: the dashboard starts the linked host; once the dashboard
+        // is gone, Stop ends that host, which this process did not start.
+        [Fact]
+        public async System.Threading.Tasks.Task DashboardStartsTheLinkedHostThatStopEndsAfterIt()
+        {
+            Environment.SetEnvironmentVariable("CYLAVEL_HOST_DATA", data);
+            try
+            {
+                await Host.Run("pair ABC123 --json");
+                HostInfo info = await Host.Info();
+                string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cylavel.exe");
+                bool display = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"));
+                // The shell prints its process id, which mono then takes over.
+                var start = new ProcessStartInfo(display ? "sh" : "xvfb-run", (display ? "" : "-a sh ") + "-c 'echo $$; exec mono \"$0\"' \"" + exe + "\"")
+                { UseShellExecute = false, RedirectStandardOutput = true };
+                using (var launcher = Process.Start(start))
+                using (var dashboard = Process.GetProcessById(int.Parse(launcher.StandardOutput.ReadLine())))
+                {
+                    RuntimeInfo runtime = null;
+                    for (int i = 0; i < 300 && (runtime = Host.Runtime(info)) == null; i++) Thread.Sleep(100);
+                    dashboard.Kill();
+                    launcher.WaitForExit();
+                    Assert.NotNull(runtime);
+                    Assert.Contains(Host.Processes(), p => p.Id == runtime.pid);
+                }
+                Host.Stop();
+                Assert.Empty(Host.Processes());
+            }
+            finally
+            {
+                foreach (var process in Host.Processes()) using (process) process.Kill();
+                Environment.SetEnvironmentVariable("CYLAVEL_HOST_DATA", null);
+            }
+        }
+
         [Fact]
         public async System.Threading.Tasks.Task PrepareUninstallTurnsAutostartOff()
         {

@@ -36,5 +36,29 @@ namespace Cylavel.Tests
             }
             finally { Remove(); }
         }
+
+        // Through the firewall stand-in, as the elevated --configure-firewall and the Setup card use it.
+        [Fact]
+        public void FirewallRuleReplacesTheHostsBlockUntilRemoved()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "cylavel-firewall-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("CYLAVEL_FIREWALL_DATA", data);
+            try
+            {
+                new HNetCfg.FwPolicy2().Rules.Add(new HNetCfg.FWRule { Name = "Block", ApplicationName = Host.Binary, Protocol = 17, Direction = 1, Action = 0, Profiles = 7, Enabled = true });
+                Assert.False(Firewall.Ready());
+                Assert.True(Firewall.Configure());
+                string diagnostics = Firewall.Diagnostics();
+                Assert.Contains("App rule: Block; enabled=False;", diagnostics);
+                Assert.Contains("App rule: Cylavel host UDP; enabled=True; direction=1; action=1; protocol=17; profiles=7", diagnostics);
+                Firewall.Remove();
+                Assert.False(Firewall.Ready());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("CYLAVEL_FIREWALL_DATA", null);
+                if (Directory.Exists(data)) Directory.Delete(data, true);
+            }
+        }
     }
 }
