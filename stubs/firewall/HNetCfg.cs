@@ -28,14 +28,14 @@ namespace HNetCfg
     // The rules as they stand in the file when the policy was made, and as this collection changes them.
     public sealed class Rules : IEnumerable
     {
-        private static string Store { get { return Path.Combine(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("CYLAVEL_FIREWALL_DATA"))
+        private readonly string store = Path.Combine(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("CYLAVEL_FIREWALL_DATA"))
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "cylavel", "firewall")
-            : Path.GetFullPath(Environment.GetEnvironmentVariable("CYLAVEL_FIREWALL_DATA")), "rules.json"); } }
+            : Path.GetFullPath(Environment.GetEnvironmentVariable("CYLAVEL_FIREWALL_DATA")), "rules.json");
         private readonly List<FWRule> list;
 
         internal Rules()
         {
-            list = File.Exists(Store) ? new JavaScriptSerializer().Deserialize<List<FWRule>>(File.ReadAllText(Store)) : new List<FWRule>();
+            list = File.Exists(store) ? new JavaScriptSerializer().Deserialize<List<FWRule>>(File.ReadAllText(store)) : new List<FWRule>();
             foreach (FWRule rule in list) rule.Owner = this;
         }
 
@@ -70,8 +70,8 @@ namespace HNetCfg
 
         internal void Save()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Store));
-            File.WriteAllText(Store, new JavaScriptSerializer().Serialize(list));
+            Directory.CreateDirectory(Path.GetDirectoryName(store));
+            File.WriteAllText(store, new JavaScriptSerializer().Serialize(list));
         }
     }
 
