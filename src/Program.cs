@@ -125,20 +125,13 @@ namespace Cylavel
                 // Dying silently is indistinguishable from a double-click that did nothing.
                 try
                 {
-                    TellStartFailure(error.Message);
+                    ThemedDialog.Tell("Cylavel could not start", error.Message);
                 }
                 catch (Exception)
                 {
                 }
                 return 1;
             }
-        }
-
-        // Outside Main, so that a runtime without the window classes (Mono) still runs the command-line jobs.
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void TellStartFailure(string message)
-        {
-            ThemedDialog.Tell("Cylavel could not start", message);
         }
 
         // A single argument in the host's link scheme, with surrounding quotes removed.
