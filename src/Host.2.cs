@@ -78,18 +78,10 @@ namespace Cylavel
                         catch (WaitHandleCannotBeOpenedException)
                         {
                         }
-#if MONO
                         if (!Exited(process, 5000))
-#else
-                        if (!process.WaitForExit(5000))
-#endif
                         {
                             try { process.Kill(); } catch (InvalidOperationException) { }
-#if MONO
                             if (!Exited(process, 5000))
-#else
-                            if (!process.WaitForExit(5000))
-#endif
                             {
                                 throw new Exception("The host is still stopping. Please try again.");
                             }
@@ -99,11 +91,11 @@ namespace Cylavel
             }
         }
 
-#if MONO
-        // Mono's WaitForExit(ms) returns false at once for a process that this one did not start;
-        // HasExited still turns true when it ends.
+        // Whether the process ends within the time. Mono's WaitForExit(ms) returns false at once for a
+        // process that this one did not start; HasExited still turns true when it ends.
         private static bool Exited(Process process, int milliseconds)
         {
+#if MONO
             Stopwatch waited = Stopwatch.StartNew();
             while (!process.HasExited)
             {
@@ -114,9 +106,11 @@ namespace Cylavel
                 Thread.Sleep(50);
             }
             return true;
+#else
+            return process.WaitForExit(milliseconds);
+#endif
         }
 
-#endif
         internal static async Task<HostResult> Exec(string arguments, string input = null, int timeout = 25000)
         {
             if (!File.Exists(Binary))
