@@ -63,9 +63,9 @@ namespace Cylavel
         internal string Value
         {
             get { return Box.Text; }
-            // Null is stored as empty, and visibility follows the text, so assigning "" hides the
-            // box and brings back the drawn placeholder.
-            set { Box.Text = value ?? ""; Box.Visible = Box.TextLength > 0; Invalidate(); }
+            // Null is stored as empty, and visibility follows the text while enabled, so assigning ""
+            // hides the box and brings back the drawn placeholder.
+            set { Box.Text = value ?? ""; Box.Visible = Enabled && Box.TextLength > 0; Invalidate(); }
         }
 
         protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Edit(); }
