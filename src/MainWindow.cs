@@ -1224,7 +1224,7 @@ namespace Cylavel
 
         private void OpenViewer()
         {
-            try { Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cylavel-client.exe")) { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory })?.Dispose(); }
+            try { using (Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cylavel-client.exe")) { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory })) { } }
             catch (Exception exception) { optionsError = "Could not open Cylavel Viewer: " + exception.Message; Repaint(); }
         }
 
