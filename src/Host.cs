@@ -147,7 +147,7 @@ namespace Cylavel
                 if (!done)
                 {
                     try { p.Kill(); } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { }
-                    throw new TimeoutException("The request timed out. Check your connection and try again.");
+                    throw new TimeoutException(Dashboard.TimedOut);
                 }
                 HostResult result = new HostResult();
                 result.ExitCode = p.ExitCode;
@@ -261,7 +261,7 @@ namespace Cylavel
         {
             if (result == null)
             {
-                return "The host did not answer. Please try again.";
+                return HostResult.NoAnswer;
             }
             return result.ExitCode == 0 && result.Ok ? null : result.Message;
         }
@@ -325,7 +325,7 @@ namespace Cylavel
             }
             if (info == null || info.version == null || info.apiBase == null)
             {
-                throw new Exception("The host did not answer. Please try again.");
+                throw new Exception(HostResult.NoAnswer);
             }
             return info;
         }

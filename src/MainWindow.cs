@@ -964,7 +964,7 @@ namespace Cylavel
             }
             catch (Exception exception)
             {
-                statusError = string.IsNullOrWhiteSpace(exception.Message) ? "The host did not answer. Please try again." : exception.Message.Trim();
+                statusError = string.IsNullOrWhiteSpace(exception.Message) ? HostResult.NoAnswer : exception.Message.Trim();
             }
             if (IsDisposed) return;
             if (PackagedApp.Active) legacyInstalled = PackagedApp.HasLegacyInstallation;
@@ -1011,15 +1011,15 @@ namespace Cylavel
             }
             if (link != null && (link.state == "failed" || link.state == "expired"))
             {
-                string message = link.state == "expired" ? "Linking took longer than ten minutes. Choose Sign in to link to try again."
-                    : string.IsNullOrWhiteSpace(link.error) ? "Could not link this computer right now. Please try again in a moment." : link.error.Trim();
+                string message = link.state == "expired" ? Dashboard.ExpiredHere
+                    : string.IsNullOrWhiteSpace(link.error) ? Dashboard.CouldNotLink : link.error.Trim();
                 expectLink = finishing = false;
                 info.link = null;
                 ShowError(Area.Account, message);
                 try { await Host.Run("link cancel --json", 25000); }
                 catch (Exception) { }
             }
-            else if (finishing && (DateTime.UtcNow - finishingSince).TotalSeconds > 40) OnLinkUnanswered("The request timed out. Check your connection and try again.");
+            else if (finishing && (DateTime.UtcNow - finishingSince).TotalSeconds > 40) OnLinkUnanswered(Dashboard.TimedOut);
         }
 
         private void OnLinking()
@@ -1112,7 +1112,7 @@ namespace Cylavel
         {
             if (info != null && info.linkConfirmationPending) return;
             CancelRestart();
-            if (info != null && info.paired && !info.signalingConfigured) throw new Exception("This link has no connection settings. Unlink and link this computer again.");
+            if (info != null && info.paired && !info.signalingConfigured) throw new Exception(Dashboard.NoConnectionSettings);
             stopRequested = false;
             Process process = Host.Start(true);
             if (process == null) return;
@@ -1137,8 +1137,8 @@ namespace Cylavel
                 {
                     WaitHandle[] handles = { show, quit, linking, timedOut, unanswered, update, afterUpdate };
                     Action[] actions = { OnShowSignal, () => QuitNow(true),
-                        OnLinking, () => OnLinkUnanswered("The request timed out. Check your connection and try again."),
-                        () => OnLinkUnanswered("The host did not answer. Please try again."), OnUpdateSignal, OnAfterUpdateSignal };
+                        OnLinking, () => OnLinkUnanswered(Dashboard.TimedOut),
+                        () => OnLinkUnanswered(HostResult.NoAnswer), OnUpdateSignal, OnAfterUpdateSignal };
                     int index;
                     do
                     {

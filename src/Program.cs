@@ -191,7 +191,7 @@ namespace Cylavel
             catch (TimeoutException)
             {
                 Signal(name + ".LinkTimeout");
-                return "The request timed out. Check your connection and try again.";
+                return Dashboard.TimedOut;
             }
             catch (Exception)
             {
