@@ -43,7 +43,7 @@ namespace Cylavel {
             bitrateLabel = new TextLine("text", Face.Body, Ink.Text) { Wrap = false };
             encoder = new ChoiceField("Video encoder");
             fps = new NumberField("Maximum FPS") { Minimum = 1, Maximum = 120, Increment = 10 };
-            bitrate = new NumberField("Maximum Mbit/s") { Minimum = (decimal)0.5, Maximum = 200, Decimals = 1, Increment = 5 };
+            bitrate = new NumberField("Maximum Mbit/s") { Minimum = 0.5m, Maximum = 200, Decimals = 1, Increment = 5 };
             defaults = new FlatButton("Defaults", ButtonStyle.Secondary);
             cancel = new FlatButton("Cancel", ButtonStyle.Secondary) { DialogResult = DialogResult.Cancel };
             save = new FlatButton(running ? "Save and restart host" : "Save settings", ButtonStyle.Primary) { DialogResult = DialogResult.OK };
@@ -63,7 +63,7 @@ namespace Cylavel {
             ResetDefaults();
             encoder.SelectedIndex = info.encoderPreference == "hardware" ? 1 : info.encoderPreference == "software" ? 2 : 0;
             fps.Value = Math.Max(1, Math.Min(120, info.maxFps > 0 ? info.maxFps : 120));
-            bitrate.Value = Math.Max((decimal)0.5, Math.Min(200, info.maxBitrateKbps > 0 ? (decimal)info.maxBitrateKbps / 1000 : (decimal)100));
+            bitrate.Value = Math.Max(0.5m, Math.Min(200, info.maxBitrateKbps > 0 ? (decimal)info.maxBitrateKbps / 1000 : 100));
             ApplyColors();
             Relayout();
         }
@@ -83,9 +83,9 @@ namespace Cylavel {
             intro.SetBounds(pad, y, cw, textH);
             y += textH + S(16);
             var rows = new[] {
-                Tuple.Create((TextLine)encoderLabel, (Element)encoder, cw - labelW),
-                Tuple.Create((TextLine)fpsLabel, (Element)fps, S(140)),
-                Tuple.Create((TextLine)bitrateLabel, (Element)bitrate, S(140))
+                Tuple.Create(encoderLabel, (Element)encoder, cw - labelW),
+                Tuple.Create(fpsLabel, (Element)fps, S(140)),
+                Tuple.Create(bitrateLabel, (Element)bitrate, S(140))
             };
             foreach (var item in rows) {
                 item.Item1.Measure(labelW - S(8));

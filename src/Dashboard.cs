@@ -175,7 +175,7 @@ namespace Cylavel {
         }
 
         internal static string UpdateQuestion(int viewers, bool windows) {
-            System.Collections.Generic.List<string> parts = new System.Collections.Generic.List<string>();
+            List<string> parts = new List<string>();
             if (viewers > 0) parts.Add("A device is connected to this computer; updating ends its session.");
             if (windows) parts.Add("The Cylavel viewer windows on this computer will close.");
             parts.Add("Cylavel opens again by itself.");

@@ -63,7 +63,7 @@ namespace Cylavel {
 							using (MainWindow window = new MainWindow(palette, Startup.Normal)) {
 								window.ShowSnapshot(Fixture(state, store));
 								Save(folder, written, prefix + "-" + state + "-" + palette.Name + ".png", window.SaveSurface);
-								if ((object)palette != (object)Palette.Light) { continue; }
+								if (palette != Palette.Light) { continue; }
 								Write(folder, written, prefix + "-" + state + ".txt", window.Dump(prefix, state));
 								Write(folder, written, prefix + "-menu-" + state + ".txt", window.MenuDump());
 							}
