@@ -137,7 +137,7 @@ namespace Cylavel
             var failed = Build("linked-online", false, s => s.StatusError = "The host is missing. Please reinstall Cylavel.");
             Expect(failed.One.State == 1 && failed.One.Detail == "The host is missing. Please reinstall Cylavel." && failed.Two.State == 'J', "Host could not be checked");
             var none = Build("linked-online", false, s => s.Info = null);
-            Expect(none.One.State == 5 && none.Two.State == 'A', "Checking: card 2 is A, J only for states 1 and 3 (spec 1.5)");
+            Expect(none.One.State == 5 && none.Two.State == 'A', "Checking: card 2 is A, J only for states 1 and 3");
             Expect(Build("linked-online", false, s => { s.StatusError = "x"; s.HostError = "y"; }).One.Error == null, "State 1's detail is its only error");
 
             var conflictPairing = Build("linked-offline", false, s => s.Info.signalingConfigured = false);
@@ -146,7 +146,7 @@ namespace Cylavel
             Expect(Build("linked-offline", false).One.Error == null, "A normal pairing has no error line");
 
             Expect(Build("linked-online", false).StartAtSignIn && Build("linked-offline", false).StartAtSignIn && !Build("removed", false).StartAtSignIn && !Build("not-linked", false).StartAtSignIn,
-                "Fixtures: start at sign-in on only in the linked states (spec 6, as the Mac app's)");
+                "Fixtures: start at sign-in on only in the linked states (as the Mac app's)");
 
             Expect(Build("not-linked", false, s => s.Finishing = true).Two.State == 'C'
                    && Build("not-linked", false, s => s.CheckingCode = true).Two.State == 'E'
@@ -231,7 +231,7 @@ namespace Cylavel
                     var direct = window.Dump("windows-direct", state);
                     Expect(direct.IndexOf("card update\n", StringComparison.Ordinal) >= 0
                            && direct.IndexOf("card update\n", StringComparison.Ordinal) < direct.IndexOf("card this-computer\n", StringComparison.Ordinal),
-                        "The update card is section 0");
+                        "The update card is the first section");
                     if (state == "update-downloading")
                     {
                         var enabled = window.AllControls().OfType<FlatButton>().Where(b => b.Present && b.Enabled).ToArray();
@@ -249,10 +249,10 @@ namespace Cylavel
             }
 
             Expect(Dashboard.UpdateQuestion(1, true) == "A device is connected to this computer; updating ends its session. The Cylavel viewer windows on this computer will close. Cylavel opens again by itself.",
-                "Dialog 6 joins its three sentences with spaces");
+                "The update question joins its three sentences with spaces");
             Expect(Dashboard.UpdateQuestion(0, true) == "The Cylavel viewer windows on this computer will close. Cylavel opens again by itself."
                    && Dashboard.UpdateQuestion(1, false) == "A device is connected to this computer; updating ends its session. Cylavel opens again by itself.",
-                "Dialog 6 names only actual interruptions");
+                "The update question names only actual interruptions");
 
             Expect(Program.IsUpdateLink(Program.HostLink(new[] { "\"CYLAVEL-HOST://update\"" }))
                    && !Program.IsUpdateLink("cylavel-host://link")
@@ -352,7 +352,7 @@ namespace Cylavel
             Expect(ignored.Flag("ignored") == true && ignored.Message == "The host did not answer. Please try again.", "An ignored link has no sentence to show; its stderr is not one");
             var autostart = "Windows has disabled this startup task. Enable Cylavel in Settings > Apps > Startup.";
             Expect(Ran(1, "", "Error: " + autostart + "\r\n").Message == autostart,
-                "autostart's error keeps PackagedApp.SetStartup's text (spec 4.10)");
+                "autostart's error keeps PackagedApp.SetStartup's text");
 
             Expect(Ran(1, "", "2026-10-19T10:00:00.000000Z  WARN a log line of the host\nError: could not write config.json: Access is denied. (os error 5)\n").Message == "could not write config.json: Access is denied. (os error 5)",
                 "Only the error, not the log lines before it");
@@ -451,7 +451,6 @@ namespace Cylavel
 
             foreach (var palette in new[] { Palette.Light, Palette.Dark })
             {
-                Func<string, Color, bool> colour = null;
                 using (var box = new RichTextBox { WordWrap = false })
                 {
                     box.CreateControl();
@@ -463,15 +462,14 @@ namespace Cylavel
                         Expect(i < render.Length && render[i] == text, "RTF row " + i + " shows \"" + (i < render.Length ? render[i] : null) + "\" instead of \"" + text + "\"");
                     }
 
-                    if (colour == null)
-                        colour = (text, color) =>
-                        {
-                            var position = box.Find(text, RichTextBoxFinds.MatchCase);
-                            if (position < 0)
-                                return false;
-                            box.Select(position, 1);
-                            return box.SelectionColor.ToArgb() == color.ToArgb();
-                        };
+                    Func<string, Color, bool> colour = (text, color) =>
+                    {
+                        var position = box.Find(text, RichTextBoxFinds.MatchCase);
+                        if (position < 0)
+                            return false;
+                        box.Select(position, 1);
+                        return box.SelectionColor.ToArgb() == color.ToArgb();
+                    };
                     Expect(colour("Failed to write", palette.Error) && colour("Caused by", palette.Error) && colour("audio loopback", palette.Warning)
                            && colour("viewer left", palette.Text) && colour("Today", palette.Primary) && colour("18:51:27", palette.MutedText),
                         "Log colours are not the " + palette.Name + " palette's");
@@ -482,23 +480,19 @@ namespace Cylavel
             Directory.CreateDirectory(folder);
             try
             {
-                Func<HostInfo> hostInfo = null;
-
                 // The tail: the newest 400 lines, in order; a line being written while it is read; the
                 // start being read again after the log was truncated; and performance with a large log.
                 var log = Path.Combine(folder, "host.log");
                 Func<int, int, string> lines = (first, last) => string.Concat(Enumerable.Range(first, last - first + 1)
                     .Select(i => "2026-10-06T17:59:38.000000Z  INFO line " + i + " grüße\n"));
-                Action<string> write = null;
                 using (var stream = new FileStream(log, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
                 {
-                    if (write == null)
-                        write = text =>
-                        {
-                            var bytes = System.Text.Encoding.UTF8.GetBytes(text);
-                            stream.Write(bytes, 0, bytes.Length);
-                            stream.Flush();
-                        };
+                    Action<string> write = text =>
+                    {
+                        var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+                        stream.Write(bytes, 0, bytes.Length);
+                        stream.Flush();
+                    };
                     write(lines(1, 5000));
                     var tail = HostLog.ReadTail(log, 400, 1048576);
                     Expect(tail.Length == 400 && tail[0].EndsWith(" line 4601 grüße") && tail[399].EndsWith(" line 5000 grüße"),
@@ -542,15 +536,15 @@ namespace Cylavel
                 var source = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "cylavel", "cylavel-host", "data", "host.log");
                 var local = Path.Combine(folder, "LocalCache");
                 var mapped = Path.Combine(local, "Local", "cylavel", "cylavel-host", "data", "host.log");
-                var maxRoaming = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "cylavel");
-                Expect(PackagedApp.OutsidePath(source) == source && PackagedApp.OutsidePath(source, local) == source && PackagedApp.OutsidePath(maxRoaming, local) == maxRoaming,
+                var roaming = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "cylavel");
+                Expect(PackagedApp.OutsidePath(source) == source && PackagedApp.OutsidePath(source, local) == source && PackagedApp.OutsidePath(roaming, local) == roaming,
                     "A log that is not in the package's LocalCache keeps its plain path");
                 Directory.CreateDirectory(Path.GetDirectoryName(mapped));
                 File.WriteAllText(mapped, "");
                 Directory.CreateDirectory(Path.Combine(local, "Roaming", "cylavel"));
                 Expect(PackagedApp.OutsidePath(source, local) == mapped
                        && PackagedApp.OutsidePath(Path.GetDirectoryName(source), local) == Path.GetDirectoryName(mapped)
-                       && PackagedApp.OutsidePath(maxRoaming, local) == Path.Combine(local, "Roaming", "cylavel"),
+                       && PackagedApp.OutsidePath(roaming, local) == Path.Combine(local, "Roaming", "cylavel"),
                     "Files the packaged host created must open in the package's LocalCache");
 
                 var longWarning = string.Join(" ", Enumerable.Repeat("a long warning that wraps", 24));
@@ -558,7 +552,7 @@ namespace Cylavel
                     new System.Text.UTF8Encoding(false));
 
                 var logInfo = new HostInfo { version = "0.1.12-windows", logPath = log };
-                using (var window = new LogWindow(hostInfo ?? (hostInfo = () => logInfo), () => "Cylavel 0.1.12 · Online · ready to connect", true, Palette.Light))
+                using (var window = new LogWindow(() => logInfo, () => "Cylavel 0.1.12 · Online · ready to connect", true, Palette.Light))
                 {
                     window.FillStatus().Wait();
                     window.Display(HostLog.Format(HostLog.ReadTail(log, 400, 1048576), TimeZoneInfo.Local, DateTime.Today), true);
